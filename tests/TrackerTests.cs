@@ -32,7 +32,9 @@ namespace StatService.Tests
             Assert.Equal("product", package.Attribute("product").Value);
             Assert.Equal("installation", package.Attribute("installation").Value);
             Assert.Equal(tracker.ExecutionKey, package.Attribute("execution").Value);
-            Assert.NotEqual(new SoftwareStatisticsTracker("product", "installation").ExecutionKey, tracker.ExecutionKey);
+            SoftwareStatisticsTracker nextRun = new SoftwareStatisticsTracker("product", "installation");
+            nextRun.Finish();
+            Assert.NotEqual(nextRun.ExecutionKey, tracker.ExecutionKey);
             Assert.Equal(new[] { "app-start", "first", "second", "third" }, Names(package));
         }
 
