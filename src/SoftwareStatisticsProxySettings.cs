@@ -317,7 +317,9 @@ namespace StatService
           return new UriBuilder
           {
             Host = this.Address,
-            Port = this.Port
+            // Port 0, the default value, stands for the scheme's default port, which UriBuilder
+            // takes as -1.
+            Port = this.Port == 0 ? -1 : this.Port
           }.Uri;
         }
         catch (UriFormatException)
@@ -367,10 +369,11 @@ namespace StatService
                                     Password = initialSettings.Password,
                                     Domain = initialSettings.Domain,
                                   };
-        // GetProxy returns the request address itself when no proxy applies to it. In that case
-        // Address stays null and Port stays 0, so the copy describes a direct connection.
-        var uri = WebRequest.DefaultWebProxy.GetProxy(requestUri);
-        if (!uri.Equals(requestUri))
+        // GetProxy returns the request address itself, or null, when no proxy applies to it, and there
+        // is none to ask when DefaultWebProxy is null. In those cases Address stays null and Port stays
+        // 0, so the copy describes a direct connection.
+        var uri = WebRequest.DefaultWebProxy?.GetProxy(requestUri);
+        if (uri != null && !uri.Equals(requestUri))
         {
           settings.Address = uri.Host;
           // If the resolved proxy address names no port, Uri.Port gives the default port of its

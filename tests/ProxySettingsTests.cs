@@ -35,6 +35,7 @@ namespace StatService.Tests
             Assert.Equal(new Uri("http://proxy:8080/"), settings.Uri);
             settings.Port = 0;
             Assert.Equal("proxy", settings.ToString());
+            Assert.Equal(new Uri("http://proxy/"), settings.Uri);
             settings.Address = "";
             Assert.Equal("", settings.ToString());
             settings.Address = "no such host";
