@@ -113,7 +113,7 @@ namespace StatService
 
   internal class SoftwareStatisticsEventWindowActivation : SoftwareStatisticsEventWindowActivationDeactivation
   {
-    internal SoftwareStatisticsEventWindowActivation(IntPtr handle) : base("window-activation")
+    internal SoftwareStatisticsEventWindowActivation(IntPtr handle) : base(WindowActivationName)
     {
       // A zero handle produces an event with no parameters at all.
       if (handle == IntPtr.Zero)
@@ -147,7 +147,7 @@ namespace StatService
     /// <summary>
     /// Unlike activation, a zero handle is not checked here and is passed on to the native calls.
     /// </summary>
-    internal SoftwareStatisticsEventWindowDeactivation(IntPtr handle) : base("window-deactivation")
+    internal SoftwareStatisticsEventWindowDeactivation(IntPtr handle) : base(WindowDeactivationName)
     {
       IntPtr parentHandle = GetWindowParentHandle(handle);
 
@@ -205,7 +205,7 @@ namespace StatService
     /// Failures are recorded with Int32.MaxValue as the third base argument, whereas finish uses
     /// the default.
     /// </summary>
-    public SoftwareStatisticsEventAppFailure(DateTime appStartTime, DateTime appFailureTime) : base("app-failure", appFailureTime, Int32.MaxValue)
+    public SoftwareStatisticsEventAppFailure(DateTime appStartTime, DateTime appFailureTime) : base(AppFailureName, appFailureTime, Int32.MaxValue)
     {
       // The value is the run time formatted by TimeSpan.ToString, for example "01:02:03.5000000".
       Value = (appFailureTime - appStartTime).ToString();
@@ -214,7 +214,7 @@ namespace StatService
 
   internal class SoftwareStatisticsEventAppFinish : SoftwareStatisticsEvent
   {
-    public SoftwareStatisticsEventAppFinish(DateTime appStartTime, DateTime appFinishTime) : base("app-finish", appFinishTime)
+    public SoftwareStatisticsEventAppFinish(DateTime appStartTime, DateTime appFinishTime) : base(AppFinishName, appFinishTime)
     {
       Value = (appFinishTime - appStartTime).ToString();
     }
