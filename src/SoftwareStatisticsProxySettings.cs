@@ -1,10 +1,8 @@
 using System;
 using System.ComponentModel;
-using System.ComponentModel.Design;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Net;
-using System.Security;
 using System.Security.Permissions;
 namespace StatService
 {
@@ -231,7 +229,7 @@ namespace StatService
             // The wrapped descriptor still reads and writes the same property. It is only hidden
             // from the property grid and design-time listing, so values set earlier are kept while
             // detection is on.
-            pds[i] = System.ComponentModel.TypeDescriptor.CreateProperty(
+            pds[i] = TypeDescriptor.CreateProperty(
                 pds[i].ComponentType, pds[i],
                 DesignTimeVisibleAttribute.No, BrowsableAttribute.No);
           }

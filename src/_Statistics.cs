@@ -1,11 +1,8 @@
-using Microsoft.Win32;
 using System;
 using System.Globalization;
-using System.Management;
 using System.Text;
 using System.Windows;
 using System.Windows.Interop;
-using System.Windows.Media.Animation;
 using System.Windows.Threading;
 
 namespace StatService
