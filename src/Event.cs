@@ -381,11 +381,7 @@ namespace StatService
             {
                 // A parameter with an empty or null name or value is left out of the XML entirely,
                 // with no placeholder.
-                if (string.IsNullOrEmpty(param.Name) || string.IsNullOrEmpty(param.Value))
-                {
-                    
-                }
-                else
+                if (!string.IsNullOrEmpty(param.Name) && !string.IsNullOrEmpty(param.Value))
                 {
                     xmlWriter.WriteStartElement(TagParam);
 
